@@ -1,0 +1,5 @@
+namespace Obnora.JNInterface
+{
+    public delegate JNReturnMessage IJNInterface(JNInvokeMessage invokeMessage);
+
+}

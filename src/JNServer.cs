@@ -1,0 +1,104 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+
+namespace Obnora.JNInterface
+{
+    public class JNServer
+    {
+        private TcpListener server = null;
+        private Dictionary<String, IJNInterface> interfaces = new Dictionary<string, IJNInterface>();
+
+        public JNServer()
+        {
+            server = new TcpListener(System.Net.IPAddress.Any, 9900);
+        }
+
+        public JNServer(int port)
+        {
+            server = new TcpListener(System.Net.IPAddress.Any, port);
+        }
+
+        public JNServer(int port, IPAddress localaddr)
+        {
+            server = new TcpListener(localaddr, port);
+        }
+
+        public void addInterface(String key, IJNInterface jnInterface)
+        {
+            interfaces.Add(key, jnInterface);
+        }
+
+        public void start()
+        {
+            server.Start();
+            while (true)
+            {
+                TcpClient client = server.AcceptTcpClient();
+                bool ok = ThreadPool.QueueUserWorkItem(handleClient, client);
+            }
+        }
+
+        public void stop()
+        {
+            server.Stop();
+        }
+
+        private void handleClient(Object state)
+        {
+            using (TcpClient client = state as TcpClient)
+            {
+                using (var stream = client.GetStream())
+                {
+                    var reader = new StreamReader(stream, Encoding.UTF8);
+                    var builder = new StringBuilder();
+                    String line;
+                    int pos2;
+                    while ((line = reader.ReadLine()) != null)
+                    {
+                        if ((pos2 = line.IndexOf("eof")) == -1)
+                        {
+                            builder.Append(line);
+                        }
+                        else
+                        {
+                            builder.Append(line.Substring(0, pos2));
+                            break;
+                        }
+                    }
+                    var msgStr =builder.ToString();
+                    JNInvokeMessage invokeMessage = null;
+                    try
+                    {
+                        invokeMessage = Newtonsoft.Json.JsonConvert.DeserializeObject<JNInvokeMessage>(msgStr);
+                    }
+                    catch (Newtonsoft.Json.JsonException)
+                    {
+                        invokeMessage = null;
+                    }
+                    IJNInterface jnInterface;
+                    JNReturnMessage message=null;
+                    if (invokeMessage == null || invokeMessage.targetName == null)
+                    {
+                        message = new JNReturnMessage { error = "invalid invoke message" };
+                    }
+                    else if(interfaces.TryGetValue(invokeMessage.targetName, out jnInterface)){
+                        message = jnInterface(invokeMessage);
+                    }
+                    else{
+                         message = new JNReturnMessage{error=String.Format("not found target:{0}",invokeMessage.targetName)};
+                    }
+                    var sender = new StreamWriter(stream, System.Text.Encoding.UTF8);
+                    sender.Write(message.toJson() + "eof\n");
+                    sender.Flush();
+
+                }
+            }
+        }
+
+    }
+}
