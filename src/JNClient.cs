@@ -65,7 +65,7 @@ namespace Obnora.JNInterface
 
                             var receiver = new StreamReader(stream, Encoding.UTF8);
                             var returnStr = receiver.ReadToEnd();
-                            var pos2 = returnStr.IndexOf("eof");
+                            var pos2 = returnStr.LastIndexOf("eof");
                             returnStr = returnStr.Substring(0, pos2);
                             var returnMessage = JsonConvert.DeserializeObject<JNReturnMessage>(returnStr);
                             return returnMessage;

@@ -60,7 +60,7 @@ namespace Obnora.JNInterface
                     int pos2;
                     while ((line = reader.ReadLine()) != null)
                     {
-                        if ((pos2 = line.IndexOf("eof")) == -1)
+                        if ((pos2 = line.LastIndexOf("eof")) == -1)
                         {
                             builder.Append(line);
                         }
