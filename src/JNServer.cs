@@ -15,12 +15,12 @@ namespace Obnora.JNInterface
 
         public JNServer()
         {
-            server = new TcpListener(System.Net.IPAddress.Any, 9900);
+            server = new TcpListener(System.Net.IPAddress.Loopback, 9900);
         }
 
         public JNServer(int port)
         {
-            server = new TcpListener(System.Net.IPAddress.Any, port);
+            server = new TcpListener(System.Net.IPAddress.Loopback, port);
         }
 
         public JNServer(int port, IPAddress localaddr)
@@ -38,7 +38,15 @@ namespace Obnora.JNInterface
             server.Start();
             while (true)
             {
-                TcpClient client = server.AcceptTcpClient();
+                TcpClient client;
+                try
+                {
+                    client = server.AcceptTcpClient();
+                }
+                catch (SocketException ex) when (ex.SocketErrorCode == SocketError.Interrupted)
+                {
+                    return; // stop() was called
+                }
                 bool ok = ThreadPool.QueueUserWorkItem(handleClient, client);
             }
         }
@@ -87,14 +95,28 @@ namespace Obnora.JNInterface
                         message = new JNReturnMessage { error = "invalid invoke message" };
                     }
                     else if(interfaces.TryGetValue(invokeMessage.targetName, out jnInterface)){
-                        message = jnInterface(invokeMessage);
+                        try
+                        {
+                            message = jnInterface(invokeMessage) ?? new JNReturnMessage { error = String.Format("no return from target:{0}", invokeMessage.targetName) };
+                        }
+                        catch (Exception ex)
+                        {
+                            message = new JNReturnMessage { error = String.Format("target exception {0}:{1}", invokeMessage.targetName, ex.Message) };
+                        }
                     }
                     else{
                          message = new JNReturnMessage{error=String.Format("not found target:{0}",invokeMessage.targetName)};
                     }
-                    var sender = new StreamWriter(stream, System.Text.Encoding.UTF8);
-                    sender.Write(message.toJson() + "eof\n");
-                    sender.Flush();
+                    try
+                    {
+                        var sender = new StreamWriter(stream, System.Text.Encoding.UTF8);
+                        sender.Write(message.toJson() + "eof\n");
+                        sender.Flush();
+                    }
+                    catch (IOException)
+                    {
+                        // the client has gone, e.g. after its timeout: there is no one to answer
+                    }
 
                 }
             }

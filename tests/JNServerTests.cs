@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
@@ -14,10 +13,13 @@ namespace Obnora.JNInterface.Tests
     {
         private static JNServer startServer(int port)
         {
-            var server = new JNServer(port, IPAddress.Loopback);
+            var server = new JNServer(port);
             server.addInterface("echo", message => new JNReturnMessage(true, message.getParam("text")));
             server.addInterface("add", message => new JNReturnMessage(true,
                 Convert.ToInt64(message.getParam("a")) + Convert.ToInt64(message.getParam("b"))));
+            server.addInterface("fail", message => { throw new InvalidOperationException("no luck"); });
+            server.addInterface("none", message => null);
+            server.addInterface("slow", message => { Thread.Sleep(2000); return new JNReturnMessage(true, new String('x', 1000000)); });
             Task.Factory.StartNew(server.start, TaskCreationOptions.LongRunning);
             return server;
         }
@@ -76,6 +78,44 @@ namespace Obnora.JNInterface.Tests
 
             Assert.Equal("invalid invoke message", noTarget.error);
             Assert.Equal("{\"ok\":false,\"error\":\"invalid invoke message\",\"value\":null}eof\n", raw);
+        }
+
+        [Fact]
+        public void failingTargetsGiveErrors()
+        {
+            var server = startServer(19907);
+            var thrown = invokeStarted(19907, new JNInvokeMessage("fail"));
+            var none = new JNClient(19907).Invoke(new JNInvokeMessage("none"));
+            server.stop();
+
+            Assert.Equal("target exception fail:no luck", thrown.error);
+            Assert.Equal("no return from target:none", none.error);
+        }
+
+        [Fact]
+        public void serverOutlivesAClientThatTimedOut()
+        {
+            var server = startServer(19908);
+            Assert.True(invokeStarted(19908, new JNInvokeMessage("echo")).ok);
+            var late = new JNClient(19908, "127.0.0.1", 1).Invoke(new JNInvokeMessage("slow"));
+            Thread.Sleep(2000);
+            var echo = new JNClient(19908).Invoke(new JNInvokeMessage("echo").setParam("text", "still here"));
+            server.stop();
+
+            Assert.StartsWith("client exception", late.error);
+            Assert.Equal("still here", echo.value);
+        }
+
+        [Fact]
+        public void defaultServerListensOnLoopbackOnly()
+        {
+            var server = startServer(19909);
+            var local = invokeStarted(19909, new JNInvokeMessage("echo"));
+            var other = new JNClient(19909, "127.0.0.2").Invoke(new JNInvokeMessage("echo"));
+            server.stop();
+
+            Assert.True(local.ok);
+            Assert.StartsWith("client exception", other.error);
         }
 
         [Fact]
