@@ -58,7 +58,6 @@ namespace Obnora.JNInterface
                     {
                         using (var stream = client.GetStream())
                         {
-                            var msgBytes = invokeMessage.toBytes();
                             var sender = new StreamWriter(stream, Encoding.UTF8);
                             sender.Write(invokeMessage.toJson() + "eof\n");
                             sender.Flush();

@@ -47,7 +47,7 @@ namespace Obnora.JNInterface
                 {
                     return; // stop() was called
                 }
-                bool ok = ThreadPool.QueueUserWorkItem(handleClient, client);
+                ThreadPool.QueueUserWorkItem(handleClient, client);
             }
         }
 
