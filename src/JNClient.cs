@@ -64,8 +64,8 @@ namespace Obnora.JNInterface
 
                             var receiver = new StreamReader(stream, Encoding.UTF8);
                             var returnStr = receiver.ReadToEnd();
-                            var pos2 = returnStr.LastIndexOf("eof");
-                            returnStr = returnStr.Substring(0, pos2);
+                            var eofPos = returnStr.LastIndexOf("eof");
+                            returnStr = returnStr.Substring(0, eofPos);
                             var returnMessage = JsonConvert.DeserializeObject<JNReturnMessage>(returnStr);
                             return returnMessage;
                         }

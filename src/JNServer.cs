@@ -65,16 +65,16 @@ namespace Obnora.JNInterface
                     var reader = new StreamReader(stream, Encoding.UTF8);
                     var builder = new StringBuilder();
                     String line;
-                    int pos2;
+                    int eofPos;
                     while ((line = reader.ReadLine()) != null)
                     {
-                        if ((pos2 = line.LastIndexOf("eof")) == -1)
+                        if ((eofPos = line.LastIndexOf("eof")) == -1)
                         {
                             builder.Append(line);
                         }
                         else
                         {
-                            builder.Append(line.Substring(0, pos2));
+                            builder.Append(line.Substring(0, eofPos));
                             break;
                         }
                     }
